@@ -1,0 +1,9 @@
+namespace NetworkMonitor.App.Models;
+
+public enum ConnectionQuality
+{
+    Unknown,
+    Good,
+    Degraded,
+    Down,
+}
