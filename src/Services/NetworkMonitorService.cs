@@ -9,13 +9,19 @@ namespace NetworkMonitor.App.Services;
 public sealed class NetworkMonitorService : IDisposable
 {
     /// <summary>
+    /// When set, the environment variable NETWORKMONITOR_TARGET_HOST replaces the host of every
+    /// target; names and the TCP port stay. Declared before Targets, which reads it.
+    /// </summary>
+    private static readonly string? TargetHost = Environment.GetEnvironmentVariable("NETWORKMONITOR_TARGET_HOST");
+
+    /// <summary>
     /// The fixed set of targets measured on every tick.
     /// </summary>
     public static readonly IReadOnlyList<IPingTarget> Targets = new IPingTarget[]
     {
-        new IcmpPingTarget("Google DNS", "8.8.8.8"),
-        new IcmpPingTarget("Cloudflare DNS", "1.1.1.1"),
-        new TcpConnectPingTarget("AWS (São Paulo)", "dynamodb.sa-east-1.amazonaws.com", 443),
+        new IcmpPingTarget("Google DNS", TargetHost ?? "8.8.8.8"),
+        new IcmpPingTarget("Cloudflare DNS", TargetHost ?? "1.1.1.1"),
+        new TcpConnectPingTarget("AWS (São Paulo)", TargetHost ?? "dynamodb.sa-east-1.amazonaws.com", 443),
     };
 
     private readonly DatabaseService _database;
