@@ -29,8 +29,9 @@ public sealed class IcmpPingTarget : IPingTarget
             // lost ping.
             return reply.Status == IPStatus.Success ? reply.RoundtripTime : (double?)null;
         }
-        catch
+        catch (Exception) when (!ct.IsCancellationRequested)
         {
+            // The monitor's own cancel goes through, so that it records no sample on shutdown.
             return null;
         }
     }

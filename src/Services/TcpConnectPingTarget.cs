@@ -40,8 +40,9 @@ public sealed class TcpConnectPingTarget : IPingTarget
             sw.Stop();
             return sw.Elapsed.TotalMilliseconds;
         }
-        catch
+        catch (Exception) when (!ct.IsCancellationRequested)
         {
+            // The monitor's own cancel goes through, so that it records no sample on shutdown.
             return null;
         }
     }

@@ -44,6 +44,14 @@ public sealed class MonitoringTests
     }
 
     [Fact]
+    public async Task ATargetLetsTheMonitorsCancelThroughSoThatNoSampleIsRecorded()
+    {
+        var target = new TcpConnectPingTarget("TCP", "127.0.0.1", TestEnvironment.FreeLoopbackPort());
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => target.MeasureLatencyMsAsync(1500, new CancellationToken(canceled: true)));
+    }
+
+    [Fact]
     public void ASampleOlderThanTheLiveWindowNoLongerCounts()
     {
         var live = new LiveStatusTracker();
