@@ -85,7 +85,7 @@ public partial class App : Application
         if (update is not { HasUpdate: true } || update.LatestVersion is null) return;
 
         var menu = (ContextMenu)FindResource("TrayContextMenu");
-        if (menu.FindName("UpdateMenuItem") is not MenuItem { } item) return;
+        if (LogicalTreeHelper.FindLogicalNode(menu, "UpdateMenuItem") is not MenuItem { } item) return;
         item.Header = $"⬆ Atualizar para {update.LatestVersion}";
         item.Visibility = Visibility.Visible;
     }
