@@ -5,13 +5,18 @@ namespace NetworkMonitor.Tests;
 
 public sealed class SpeedTestServiceTests
 {
+    private static SpeedTestService SpeedTestAgainst(string serverUrl, out DatabaseService database)
+    {
+        Environment.SetEnvironmentVariable("NETWORKMONITOR_SPEEDTEST_URL", serverUrl);
+        database = TestEnvironment.NewDatabase();
+        return new SpeedTestService(database);
+    }
+
     [Fact]
     public async Task ARunStoresBothSpeedsAndRaisesCompletedOnce()
     {
         using var servers = new PublicServersProcess(TestEnvironment.NewFolder());
-        Environment.SetEnvironmentVariable("NETWORKMONITOR_SPEEDTEST_URL", servers.BaseUrl);
-        DatabaseService database = TestEnvironment.NewDatabase();
-        using var speedTest = new SpeedTestService(database);
+        using SpeedTestService speedTest = SpeedTestAgainst(servers.BaseUrl, out DatabaseService database);
         var completed = new List<SpeedSample>();
         speedTest.SpeedTestCompleted += (_, sample) => completed.Add(sample);
 
@@ -25,9 +30,7 @@ public sealed class SpeedTestServiceTests
     [Fact]
     public async Task AServerThatDoesNotAnswerLeavesBothSpeedsNull()
     {
-        Environment.SetEnvironmentVariable("NETWORKMONITOR_SPEEDTEST_URL", $"http://127.0.0.1:{TestEnvironment.FreeLoopbackPort()}");
-        DatabaseService database = TestEnvironment.NewDatabase();
-        using var speedTest = new SpeedTestService(database);
+        using SpeedTestService speedTest = SpeedTestAgainst($"http://127.0.0.1:{TestEnvironment.FreeLoopbackPort()}", out DatabaseService database);
 
         await speedTest.RunOnceAsync();
 
@@ -39,9 +42,7 @@ public sealed class SpeedTestServiceTests
     public async Task ARunDuringAnotherIsSkippedUnlessForced()
     {
         using var servers = new PublicServersProcess(TestEnvironment.NewFolder());
-        Environment.SetEnvironmentVariable("NETWORKMONITOR_SPEEDTEST_URL", servers.BaseUrl);
-        DatabaseService database = TestEnvironment.NewDatabase();
-        using var speedTest = new SpeedTestService(database);
+        using SpeedTestService speedTest = SpeedTestAgainst(servers.BaseUrl, out DatabaseService database);
         Task? unforced = null;
         Task? forced = null;
         bool forcedWaited = false;
