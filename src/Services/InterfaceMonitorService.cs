@@ -68,8 +68,10 @@ public sealed class InterfaceMonitorService : IDisposable
                 catch
                 {
                     // Reading statistics can fail once the adapter goes away; clearing nic makes
-                    // the next tick search for an active interface again.
+                    // the next tick search for an active interface again, whose first read sets a
+                    // new baseline.
                     nic = null;
+                    first = true;
                 }
 
                 if (nic is not null && stats is not null)
@@ -78,8 +80,6 @@ public sealed class InterfaceMonitorService : IDisposable
                     TimeSpan elapsed = now - lastTime;
                     double seconds = elapsed.TotalSeconds;
 
-                    // When the interface changes, the first delta is computed against the old
-                    // adapter's counters; Math.Max clamps negative jumps to zero.
                     if (!first && seconds > 0)
                     {
                         // A counter that resets or drops would give a negative delta, so it is
