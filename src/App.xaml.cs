@@ -94,7 +94,8 @@ public partial class App : Application
     {
         var url = LatestUpdateCheck?.DownloadUrl;
         if (url is null) return;
-        await PerformSelfUpdateAsync(url);
+        if (!await PerformSelfUpdateAsync(url))
+            _trayIcon?.ShowBalloon("DalvoTec", "Falha ao atualizar — tente baixar manualmente.", true);
     }
 
     private async void CheckForUpdateMenuItem_Click(object sender, RoutedEventArgs e)
