@@ -27,7 +27,7 @@ public sealed class IcmpPingTarget : IPingTarget
             PingReply reply = await ping.SendPingAsync(_host, timeoutMs).WaitAsync(ct);
             // Anything other than Success, such as a timeout or an unreachable host, counts as a
             // lost ping.
-            return reply.Status == IPStatus.Success ? reply.RoundtripTime : (double?)null;
+            return reply.Status == IPStatus.Success ? reply.RoundtripTime : null;
         }
         catch (Exception) when (!ct.IsCancellationRequested)
         {

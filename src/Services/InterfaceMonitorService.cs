@@ -77,8 +77,7 @@ public sealed class InterfaceMonitorService : IDisposable
                 if (nic is not null && stats is not null)
                 {
                     DateTime now = DateTime.UtcNow;
-                    TimeSpan elapsed = now - lastTime;
-                    double seconds = elapsed.TotalSeconds;
+                    double seconds = (now - lastTime).TotalSeconds;
 
                     if (!first && seconds > 0)
                     {

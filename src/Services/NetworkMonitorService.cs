@@ -59,8 +59,7 @@ public sealed class NetworkMonitorService : IDisposable
         do
         {
             // All targets are measured at the same time rather than one after another.
-            IEnumerable<Task> measurementTasks = Targets.Select(t => MeasureAndRecordAsync(t, ct));
-            await Task.WhenAll(measurementTasks);
+            await Task.WhenAll(Targets.Select(t => MeasureAndRecordAsync(t, ct)));
         }
         while (!ct.IsCancellationRequested && await timer.WaitForNextTickAsync(ct));
     }
