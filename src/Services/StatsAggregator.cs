@@ -12,7 +12,7 @@ public static class StatsAggregator
     /// Loss above this percentage makes the connection degraded; the window's card turns orange
     /// past it too.
     /// </summary>
-    private const double DegradedLossPercent = 5;
+    public const double DegradedLossPercent = 5;
 
     /// <summary>
     /// Only the samples of the given target count; they are expected oldest first, since jitter and

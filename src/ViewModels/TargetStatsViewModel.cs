@@ -1,4 +1,5 @@
 using NetworkMonitor.App.Models;
+using NetworkMonitor.App.Services;
 using System.Windows.Media;
 
 namespace NetworkMonitor.App.ViewModels
@@ -33,7 +34,7 @@ namespace NetworkMonitor.App.ViewModels
             StatusBrush = stats.PacketLossPercent switch
             {
                 >= 100 => Brushes.Crimson,
-                > 5 => Brushes.Orange,
+                > StatsAggregator.DegradedLossPercent => Brushes.Orange,
                 _ => Brushes.MediumSeaGreen,
             };
 
